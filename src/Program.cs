@@ -226,7 +226,7 @@ namespace Welretec.Launcher
             SetStatus("正在准备安装更新…");
             ZipFile.ExtractToDirectory(zipPath, stagingPath);
             string payloadDirectory = ManifestValidator.ResolvePayloadDirectory(stagingPath);
-            string currentExecutable = Process.GetCurrentProcess().MainModule?.FileName;
+            string currentExecutable = System.Reflection.Assembly.GetEntryAssembly()?.Location;
             if (currentExecutable == null)
             {
                 throw new InvalidOperationException("无法确定当前启动器路径。 ");
