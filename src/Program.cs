@@ -16,7 +16,7 @@ namespace Welretec.Launcher
 {
     internal static class Program
     {
-        private const string ApplyUpdateArgument = "--apply-update";
+        internal const string ApplyUpdateArgument = "--apply-update";
 
         [STAThread]
         private static int Main(string[] arguments)
@@ -243,7 +243,7 @@ namespace Welretec.Launcher
                 WorkingDirectory = updateRoot,
                 Arguments = CommandLine.JoinArguments(new[]
                 {
-                    "--apply-update",
+                    Program.ApplyUpdateArgument,
                     "--source",
                     payloadDirectory,
                     "--target",
