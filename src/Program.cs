@@ -53,7 +53,7 @@ namespace Welretec.Launcher
     internal sealed class LauncherWindow : Form
     {
         private const string ManifestUrl = "https://www.updates.example/downloads/release.json";
-        private const string WebsiteHost = "www.updates.example";
+        internal const string WebsiteHost = "www.updates.example";
         private static readonly TimeSpan ManifestTimeout = TimeSpan.FromSeconds(20);
         private static readonly TimeSpan ResponseHeaderTimeout = TimeSpan.FromSeconds(30);
         private static readonly TimeSpan DownloadReadTimeout = TimeSpan.FromSeconds(30);
@@ -595,7 +595,7 @@ namespace Welretec.Launcher
             // ending in .zip.
             if (!Uri.TryCreate(manifest.PackageUrl, UriKind.Absolute, out packageUri)
                 || packageUri.Scheme != Uri.UriSchemeHttps
-                || !string.Equals(packageUri.Host, "www.updates.example", StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(packageUri.Host, LauncherWindow.WebsiteHost, StringComparison.OrdinalIgnoreCase)
                 || !packageUri.AbsolutePath.StartsWith("/downloads/", StringComparison.Ordinal)
                 || !packageUri.AbsolutePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
             {
