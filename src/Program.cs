@@ -616,10 +616,10 @@ namespace Welretec.Launcher
                 return stagingDirectory;
             }
 
-            string[] child = Directory.GetDirectories(stagingDirectory);
-            if (child.Length == 1 && IsValidPayload(child[0]))
+            string[] childDirectories = Directory.GetDirectories(stagingDirectory);
+            if (childDirectories.Length == 1 && IsValidPayload(childDirectories[0]))
             {
-                return child[0];
+                return childDirectories[0];
             }
 
             throw new InvalidOperationException("更新包结构无效，请联系维护人员。 ");
